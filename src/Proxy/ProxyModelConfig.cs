@@ -1,0 +1,9 @@
+namespace SpiderBase.Proxy
+{
+    /// <summary>
+    /// proxy settings, held by Http.proxyConfig
+    /// </summary>
+    public class ProxyModelConfig
+    {
+    }
+}
