@@ -22,6 +22,10 @@ namespace SpiderBase
         /// and null args, so it can set request.Proxy.
         /// </summary>
         public System.EventHandler SetProxy;//set IWebProxy
+        /// <summary>
+        /// Called last in AddRequest, with the HttpWebRequest as sender and null args, so it can
+        /// change any of the request's settings.
+        /// </summary>
         public System.EventHandler SetRequest;
         #region Property
         /// <summary>
@@ -198,6 +202,10 @@ namespace SpiderBase
             {
                 // Without a randomState, the PC pool is used.
                 request.UserAgent = AgentData.GetRandomUserAgent(this.randomState ?? RandomState.PC);
+            }
+            if (this.SetRequest != null)
+            {
+                this.SetRequest(request, null);
             }
 
         }
