@@ -25,7 +25,9 @@ namespace SpiderBase.Tests
         {
             this.listener.Start();
             this.Url = "http://127.0.0.1:" + ((IPEndPoint)this.listener.LocalEndpoint).Port + "/";
-            byte[] reply = Encoding.UTF8.GetBytes("HTTP/1.1 200 OK\r\nContent-Type: text/html; charset=utf-8\r\nContent-Length: " + Encoding.UTF8.GetByteCount(page) + "\r\nConnection: close\r\n\r\n" + page);
+            // A client that reads Proxy-Connection rather than Connection from a proxy would
+            // otherwise keep the connection for its next request, after this side has closed it.
+            byte[] reply = Encoding.UTF8.GetBytes("HTTP/1.1 200 OK\r\nContent-Type: text/html; charset=utf-8\r\nContent-Length: " + Encoding.UTF8.GetByteCount(page) + "\r\nConnection: close\r\nProxy-Connection: close\r\n\r\n" + page);
             new Thread(() =>
             {
                 while (true)

@@ -97,6 +97,8 @@ namespace SpiderBase.Tests
                 {
                     this.Requests.Add(new Seen { Method = c.Request.HttpMethod, Headers = c.Request.Headers, Body = body.ToArray() });
                 }
+                // No connection outlives its request, so none is left pending when the tests end.
+                c.Response.KeepAlive = false;
                 Action<HttpListenerContext> handler;
                 if (this.routes.TryGetValue(c.Request.Url.AbsolutePath, out handler))
                 {
