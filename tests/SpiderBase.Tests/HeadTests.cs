@@ -1,5 +1,4 @@
 using System.Net;
-using System.Text;
 using System.Threading.Tasks;
 using Xunit;
 

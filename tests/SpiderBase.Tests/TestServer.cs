@@ -68,7 +68,7 @@ namespace SpiderBase.Tests
             c.Response.Close();
         }
 
-        public static byte[] Compress(byte[] body, string encoding)
+        private static byte[] Compress(byte[] body, string encoding)
         {
             var ms = new MemoryStream();
             using (Stream zip = encoding == "gzip" ? (Stream)new GZipStream(ms, CompressionMode.Compress) : new DeflateStream(ms, CompressionMode.Compress))
