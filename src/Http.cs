@@ -253,7 +253,8 @@ namespace SpiderBase
         /// <summary>
         /// Decodes the body with EN first, then re-decodes with the page's meta charset when that
         /// differs from the header charset. Returns the body of an error response as well. Returns
-        /// null when there is no response at all, with the message in ErrorMsg.
+        /// null when there is no response at all, or its body can't be read or decoded, with the
+        /// message in ErrorMsg.
         /// </summary>
         public string Get(string url, Encoding EN)
         {
@@ -366,62 +367,68 @@ namespace SpiderBase
             catch (WebException ex)
             {
                 this.ErrorMsg = ex.Message;
-                webresponse = (System.Net.HttpWebResponse)ex.Response;
-
-                if (webresponse != null)
+                try
                 {
-                    ResponseUri = webresponse.ResponseUri;
-                    ResponseHeaders = webresponse.Headers;
-                    if (webresponse.Headers["Location"] != null)
-                    {
-                        RedictUrl = webresponse.Headers["Location"].ToString();
-                    }
-                    StatusCode = webresponse.StatusCode;
-                    Stream responseStream = webresponse.GetResponseStream();
-                    string encoding = webresponse.ContentType;
-                    // On the error path the comma split is not applied, so the whole remainder
-                    // after "charset=" is kept.
-                    if (encoding.Contains("charset="))
-                    {
-                        int index = encoding.IndexOf("charset=");
-                        encoding = encoding.Remove(0, index + "charset=".Length).Trim();
-                    }
-                    else
-                    {
-                        encoding = webresponse.CharacterSet;
-                    }
-                    if (encoding.ToLower() == "iso-8859-1")
-                        encoding = "GBK";
-                    if (encoding == "" || encoding == null)
-                    {
-                        encoding = _Encoding;
-                    }
-                    if (webresponse.ContentEncoding != null && webresponse.ContentEncoding == "gzip")
-                    {
-                        responseStream = new System.IO.Compression.GZipStream(responseStream, System.IO.Compression.CompressionMode.Decompress);
+                    webresponse = (System.Net.HttpWebResponse)ex.Response;
 
-                    }
-                    // decode byte to string
-                    System.IO.MemoryStream ms = new System.IO.MemoryStream();
-                    byte[] by = new byte[1024];
-                    int size;
+                    if (webresponse != null)
+                    {
+                        ResponseUri = webresponse.ResponseUri;
+                        ResponseHeaders = webresponse.Headers;
+                        if (webresponse.Headers["Location"] != null)
+                        {
+                            RedictUrl = webresponse.Headers["Location"].ToString();
+                        }
+                        StatusCode = webresponse.StatusCode;
+                        Stream responseStream = webresponse.GetResponseStream();
+                        string encoding = webresponse.ContentType;
+                        // On the error path the comma split is not applied, so the whole remainder
+                        // after "charset=" is kept.
+                        if (encoding.Contains("charset="))
+                        {
+                            int index = encoding.IndexOf("charset=");
+                            encoding = encoding.Remove(0, index + "charset=".Length).Trim();
+                        }
+                        else
+                        {
+                            encoding = webresponse.CharacterSet;
+                        }
+                        if (encoding.ToLower() == "iso-8859-1")
+                            encoding = "GBK";
+                        if (encoding == "" || encoding == null)
+                        {
+                            encoding = _Encoding;
+                        }
+                        if (webresponse.ContentEncoding != null && webresponse.ContentEncoding == "gzip")
+                        {
+                            responseStream = new System.IO.Compression.GZipStream(responseStream, System.IO.Compression.CompressionMode.Decompress);
 
-                    while ((size = responseStream.Read(by, 0, by.Length)) > 0)
-                    {
-                        ms.Write(by, 0, size);
+                        }
+                        // decode byte to string
+                        System.IO.MemoryStream ms = new System.IO.MemoryStream();
+                        byte[] by = new byte[1024];
+                        int size;
+
+                        while ((size = responseStream.Read(by, 0, by.Length)) > 0)
+                        {
+                            ms.Write(by, 0, size);
+                        }
+                        ms.Position = 0;
+                        byte[] databyte = new byte[ms.Length];
+                        ms.Read(databyte, 0, databyte.Length);
+                        string html = EN.GetString(databyte);
+                        string charset = GetEncoding(html);
+                        if (charset != null && charset != encoding)
+                        {
+                            html = Encoding.GetEncoding(charset).GetString(databyte);
+                        }
+                        ms.Close();
+                        responseStream.Close();
+                        return html;
                     }
-                    ms.Position = 0;
-                    byte[] databyte = new byte[ms.Length];
-                    ms.Read(databyte, 0, databyte.Length);
-                    string html = EN.GetString(databyte);
-                    string charset = GetEncoding(html);
-                    if (charset != null && charset != encoding)
-                    {
-                        html = Encoding.GetEncoding(charset).GetString(databyte);
-                    }
-                    ms.Close();
-                    responseStream.Close();
-                    return html;
+                }
+                catch
+                {
                 }
                 return null;
             }
@@ -736,60 +743,66 @@ namespace SpiderBase
             catch (WebException ex)
             {
                 this.ErrorMsg = ex.Message;
-                response = (System.Net.HttpWebResponse)ex.Response;
-
-                if (response != null)
+                try
                 {
-                    ResponseUri = response.ResponseUri;
-                    ResponseHeaders = response.Headers;
-                    if (response.Headers["Location"] != null)
-                    {
-                        RedictUrl = response.Headers["Location"].ToString();
-                    }
-                    StatusCode = response.StatusCode;
-                    Stream responseStream = response.GetResponseStream();
-                    string encoding = response.ContentType;
-                    if (encoding.Contains("charset="))
-                    {
-                        int index = encoding.IndexOf("charset=");
-                        encoding = encoding.Remove(0, index + "charset=".Length).Trim();
-                    }
-                    else
-                    {
-                        encoding = response.CharacterSet;
-                    }
-                    if (encoding.ToLower() == "iso-8859-1")
-                        encoding = "GBK";
-                    if (encoding == "" || encoding == null)
-                    {
-                        encoding = _Encoding;
-                    }
-                    if (response.ContentEncoding != null && response.ContentEncoding == "gzip")
-                    {
-                        responseStream = new System.IO.Compression.GZipStream(responseStream, System.IO.Compression.CompressionMode.Decompress);
+                    response = (System.Net.HttpWebResponse)ex.Response;
 
-                    }
-                    // decode byte to string
-                    System.IO.MemoryStream ms = new System.IO.MemoryStream();
-                    byte[] databuffer = new byte[1024];
-                    int readBytes = 0;
+                    if (response != null)
+                    {
+                        ResponseUri = response.ResponseUri;
+                        ResponseHeaders = response.Headers;
+                        if (response.Headers["Location"] != null)
+                        {
+                            RedictUrl = response.Headers["Location"].ToString();
+                        }
+                        StatusCode = response.StatusCode;
+                        Stream responseStream = response.GetResponseStream();
+                        string encoding = response.ContentType;
+                        if (encoding.Contains("charset="))
+                        {
+                            int index = encoding.IndexOf("charset=");
+                            encoding = encoding.Remove(0, index + "charset=".Length).Trim();
+                        }
+                        else
+                        {
+                            encoding = response.CharacterSet;
+                        }
+                        if (encoding.ToLower() == "iso-8859-1")
+                            encoding = "GBK";
+                        if (encoding == "" || encoding == null)
+                        {
+                            encoding = _Encoding;
+                        }
+                        if (response.ContentEncoding != null && response.ContentEncoding == "gzip")
+                        {
+                            responseStream = new System.IO.Compression.GZipStream(responseStream, System.IO.Compression.CompressionMode.Decompress);
 
-                    while ((readBytes = responseStream.Read(databuffer, 0, databuffer.Length)) > 0)
-                    {
-                        ms.Write(databuffer, 0, readBytes);
+                        }
+                        // decode byte to string
+                        System.IO.MemoryStream ms = new System.IO.MemoryStream();
+                        byte[] databuffer = new byte[1024];
+                        int readBytes = 0;
+
+                        while ((readBytes = responseStream.Read(databuffer, 0, databuffer.Length)) > 0)
+                        {
+                            ms.Write(databuffer, 0, readBytes);
+                        }
+                        ms.Position = 0;
+                        byte[] databyte = new byte[ms.Length];
+                        ms.Read(databyte, 0, databyte.Length);
+                        string html = EN.GetString(databyte);
+                        string charset = GetEncoding(html);
+                        if (charset != null && charset != encoding)
+                        {
+                            html = Encoding.GetEncoding(charset).GetString(databyte);
+                        }
+                        ms.Close();
+                        responseStream.Close();
+                        return html;
                     }
-                    ms.Position = 0;
-                    byte[] databyte = new byte[ms.Length];
-                    ms.Read(databyte, 0, databyte.Length);
-                    string html = EN.GetString(databyte);
-                    string charset = GetEncoding(html);
-                    if (charset != null && charset != encoding)
-                    {
-                        html = Encoding.GetEncoding(charset).GetString(databyte);
-                    }
-                    ms.Close();
-                    responseStream.Close();
-                    return html;
+                }
+                catch
+                {
                 }
                 return null;
             }

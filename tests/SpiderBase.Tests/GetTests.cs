@@ -96,6 +96,9 @@ namespace SpiderBase.Tests
                 Assert.Equal(Text, http.ErrorHtmlResponse);
                 Assert.Equal(Text, http.Get(url, Encoding.UTF8));
                 Assert.Equal(Text, await http.GetAsync(url, Encoding.UTF8));
+                server.On("/unknown", 500, "text/html; charset=utf-8", Encoding.UTF8.GetBytes("<meta charset=nosuch>"));
+                Assert.Null(http.Get(server.Url + "unknown", Encoding.UTF8));
+                Assert.Null(await http.GetAsync(server.Url + "unknown", Encoding.UTF8));
                 http.ErrorHtmlResponse = null;
                 Assert.Equal("", await http.GetAsync(url));
                 Assert.Equal(Text, http.ErrorHtmlResponse);
