@@ -668,8 +668,7 @@ namespace SpiderBase
                     }
                     try
                     {
-                        var webResponse = await request.GetResponseAsync();
-                        response = (HttpWebResponse)webResponse;
+                        response = (HttpWebResponse)await request.GetResponseAsync();
                         break;
                     }
                     catch (WebException ex)
@@ -865,8 +864,7 @@ namespace SpiderBase
                     }
                     try
                     {
-                        var webResponse = await request.GetResponseAsync();
-                        response = (HttpWebResponse)webResponse;
+                        response = (HttpWebResponse)await request.GetResponseAsync();
                         break;
                     }
                     catch (WebException ex)
@@ -1068,8 +1066,7 @@ namespace SpiderBase
                     }
                     try
                     {
-                        var webResponse = await request.GetResponseAsync();
-                        response = (HttpWebResponse)webResponse;
+                        response = (HttpWebResponse)await request.GetResponseAsync();
                         break;
                     }
                     catch (WebException ex)
@@ -1254,8 +1251,7 @@ namespace SpiderBase
                     {
                         request.Proxy = LocalProcy;
                     }
-                    var webResponse = await request.GetResponseAsync();
-                    response = (HttpWebResponse)webResponse;
+                    response = (HttpWebResponse)await request.GetResponseAsync();
                     StatusCode = response.StatusCode;
                     ResponseUri = response.ResponseUri;
                     ResponseHeaders = response.Headers;
@@ -1577,8 +1573,7 @@ namespace SpiderBase
                     stream.Close();
                 }
 
-                var webResponse = await request.GetResponseAsync();
-                response = (HttpWebResponse)webResponse;
+                response = (HttpWebResponse)await request.GetResponseAsync();
                 ResponseUri = response.ResponseUri;
                 ResponseHeaders = response.Headers;
                 StatusCode = response.StatusCode;
@@ -1787,8 +1782,7 @@ namespace SpiderBase
                     stream.Close();
                 }
 
-                var webResponse = await request.GetResponseAsync();
-                response = (HttpWebResponse)webResponse;
+                response = (HttpWebResponse)await request.GetResponseAsync();
 
                 ResponseUri = response.ResponseUri;
                 ResponseHeaders = response.Headers;
@@ -1958,8 +1952,7 @@ namespace SpiderBase
                     AddRequest(request);
                     try
                     {
-                        var webResponse = await request.GetResponseAsync();
-                        response = (HttpWebResponse)webResponse;
+                        response = (HttpWebResponse)await request.GetResponseAsync();
                         break;
                     }
                     catch (WebException ex)
@@ -2115,8 +2108,7 @@ namespace SpiderBase
                     AddRequest(request);
                     try
                     {
-                        var webResponse = await request.GetResponseAsync();
-                        response = (HttpWebResponse)webResponse;
+                        response = (HttpWebResponse)await request.GetResponseAsync();
                         break;
                     }
                     catch (WebException ex)
