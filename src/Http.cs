@@ -1663,9 +1663,7 @@ namespace SpiderBase
                     ServicePointManager.ServerCertificateValidationCallback = new RemoteCertificateValidationCallback(CheckValidationResult);
                 }
                 AddRequest(request);
-                // This local is named like the type. Calls such as Encoding.GetEncoding below
-                // still bind to the static method.
-                Encoding Encoding = (Encoding)param[3]; 
+                Encoding postEncoding = (Encoding)param[3];
                 if (param.Length > 2)
                 {
                     request.CookieContainer = (CookieContainer)param[2];
@@ -1674,7 +1672,7 @@ namespace SpiderBase
                 {
                     this.SetProxy(request, null);
                 }
-                byte[] byteArray = Encoding.GetBytes(postData); //Encoding
+                byte[] byteArray = postEncoding.GetBytes(postData); //Encoding
                 request.ContentLength = byteArray.Length;
                 using (Stream stream = request.GetRequestStream())
                 {
@@ -1763,7 +1761,7 @@ namespace SpiderBase
                     ServicePointManager.ServerCertificateValidationCallback = new RemoteCertificateValidationCallback(CheckValidationResult);
                 }
                 AddRequest(request);
-                Encoding Encoding = (Encoding)param[3]; 
+                Encoding postEncoding = (Encoding)param[3];
                 if (param.Length > 2)
                 {
                     request.CookieContainer = (CookieContainer)param[2];
@@ -1772,7 +1770,7 @@ namespace SpiderBase
                 {
                     this.SetProxy(request, null);
                 }
-                byte[] bytes = Encoding.GetBytes(postData);
+                byte[] bytes = postEncoding.GetBytes(postData);
 
                 request.ContentLength = bytes.Length;
                 using (Stream stream = await request.GetRequestStreamAsync())
