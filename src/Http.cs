@@ -220,8 +220,7 @@ namespace SpiderBase
         {
             try
             {
-                string charset = "";
-                charset = System.Text.RegularExpressions.Regex.Match(html, "<meta.*charset=[\"]{0,1}.{3,12}\"").Value;
+                string charset = System.Text.RegularExpressions.Regex.Match(html, "<meta.*charset=[\"]{0,1}.{3,12}\"").Value;
                 if (!string.IsNullOrEmpty(charset))
                 {
                     charset = System.Text.RegularExpressions.Regex.Match(charset, "charset=[\"]{0,1}[^\"]{3,12}\"").Value;
