@@ -1861,8 +1861,8 @@ namespace SpiderBase
 
                     repeatTime++;
                     request = (HttpWebRequest)WebRequest.Create(url);
-                    // With AutoRedict false, a 3xx arrives as a WebException carrying Location and
-                    // is still followed by the loop when AllowHttpsRedictToHttp is true.
+                    // With AutoRedict false, a 3xx is returned as the response itself, with its
+                    // Location header, and the loop does not follow it.
                     request.AllowAutoRedirect = AutoRedict;
                     if (url.StartsWith("https", StringComparison.OrdinalIgnoreCase))
                     {
