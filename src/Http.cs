@@ -1671,7 +1671,7 @@ namespace SpiderBase
                 {
                     this.SetProxy(request, null);
                 }
-                byte[] byteArray = postEncoding.GetBytes(postData); //Encoding
+                byte[] byteArray = postEncoding.GetBytes(postData);
                 request.ContentLength = byteArray.Length;
                 using (Stream stream = request.GetRequestStream())
                 {
